@@ -83,9 +83,9 @@ internal static class Installateur
                 bool enleverPremier = premier != null
                     && noms.All(n => n.StartsWith(premier, StringComparison.Ordinal));
 
-                // The trailing backslash stops a sibling such as "...\Rattrapage Facile2" from
+                // The trailing separator stops a sibling such as "...\Rattrapage Facile2" from
                 // passing the prefix test for "...\Rattrapage Facile".
-                string racine = Path.GetFullPath(dossier).TrimEnd('\\') + "\\";
+                string racine = Path.GetFullPath(dossier).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 foreach (ZipArchiveEntry entree in archive.Entries)
                 {
                     string rel = entree.FullName.Replace('/', '\\');
