@@ -47,21 +47,22 @@ internal static class Installateur
 
         string programme = Path.Combine(dossier, Config.Programme);
 
-        // In silent mode, both the confirmation and the running-program check are skipped.
+        // In silent mode, only the confirmation is skipped; the running-program check reports on stderr.
         if (!silencieux)
         {
             if (MessageBox.Show("Installer " + titre + " sur cet ordinateur ?\n\n"
                 + "Dossier : " + dossier, titre,
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK)
                 return 1;
-            // Le programme ouvert retient le dossier : à refermer d'abord.
-            if (Process.GetProcessesByName(
-                Path.GetFileNameWithoutExtension(Config.Programme)).Length > 0)
-            {
-                MessageBox.Show(titre + " est ouvert. Ferme-le, puis relance l'installation.",
-                    titre, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return 2;
-            }
+        }
+        // Le programme ouvert retient le dossier : à refermer d'abord.
+        if (Process.GetProcessesByName(
+            Path.GetFileNameWithoutExtension(Config.Programme)).Length > 0)
+        {
+            string message = titre + " est ouvert. Ferme-le, puis relance l'installation.";
+            if (silencieux) { Console.Error.WriteLine(message); return 2; }
+            MessageBox.Show(message, titre, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return 2;
         }
 
         try
